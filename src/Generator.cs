@@ -1247,7 +1247,7 @@ namespace SqlMetal {
                             )
                         );
                     }
-                    if (precision != -1 || scale != -1) {
+                    if (dataObjectField.Arguments.Count > 0) {
                         colProp.CustomAttributes.Add(dataObjectField);
                     }
                 }
