@@ -30,10 +30,10 @@ namespace SqlMetal.Tests {
             }
             args.Add("/code:" + codeFile);
             args.Add(schemaFile);
-            return Main(args.ToArray(), codeFile, Path.Combine(dir, "map.xml"));
+            return RunMain(args.ToArray(), codeFile, Path.Combine(dir, "map.xml"));
         }
 
-        internal static Cli Main(string[] args, string codeFile, string mapFile) {
+        internal static Cli RunMain(string[] args, string codeFile, string mapFile) {
             TextWriter oldOut = Console.Out;
             TextWriter oldError = Console.Error;
             StringWriter output = new StringWriter();

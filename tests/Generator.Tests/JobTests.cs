@@ -268,11 +268,11 @@ namespace SqlMetal.Tests {
 
         [Fact]
         public void UserMistakes() {
-            Cli cli = Cli.Main(new string[0], null, null);
+            Cli cli = Cli.RunMain(new string[0], null, null);
             Assert.Equal(1, cli.ExitCode);
             Assert.StartsWith("usage:", cli.Output);
 
-            cli = Cli.Main(new string[] { "schema.xml" }, null, null);
+            cli = Cli.RunMain(new string[] { "schema.xml" }, null, null);
             Assert.Equal(1, cli.ExitCode);
             Assert.StartsWith("usage:", cli.Output);
 
