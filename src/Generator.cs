@@ -57,9 +57,7 @@ namespace SqlMetal {
 
             // create database type declaration
             string dbName = db.Class != null ? db.Class : db.Name;
-            // The mapping records the class name when one is given, and the database name
-            // otherwise.
-            dbMapping.DatabaseName = dbName;
+            dbMapping.DatabaseName = db.Name;
             CodeTypeDeclaration dbDecl = new CodeTypeDeclaration(dbName);
             dbDecl.Attributes = MemberAttributes.Public;
             dbDecl.IsPartial = true;
@@ -439,6 +437,7 @@ namespace SqlMetal {
             sprocDecl.ReturnType = new CodeTypeReference(typeof(void));
 
             MapAM.StoredProcedureMapping sprocMapping = new MapAM.StoredProcedureMapping();
+            sprocMapping.MethodName = sproc.MethodName;
 
             // result
             CodeVariableReferenceExpression result = new CodeVariableReferenceExpression("result");
@@ -674,8 +673,8 @@ namespace SqlMetal {
         private void GenerateSchema(CodeTypeDeclaration dbDecl, Database db, DbSchema schema) {
             // create schema object
             string schemaClassName = schema.Class != null ? schema.Class : schema.Name;
-            // The schema property name falls back to Class, not to Name.
-            string schemaPropertyName = schema.Property != null ? schema.Property : schema.Class;
+            // The schema property name falls back to the class name.
+            string schemaPropertyName = schema.Property != null ? schema.Property : schemaClassName;
 
             // create schema type
             CodeTypeDeclaration schemaDecl = null;
@@ -833,7 +832,7 @@ namespace SqlMetal {
             // Inheritance applies only when the table has a Type. Each visible derived type is
             // then emitted as a subclass and registered under this type's mapping.
             if (table.Type != null) {
-                if (table.Type.IsInheritanceDefault.ToLowerInvariant() == "true") {
+                if (!string.IsNullOrEmpty(table.Type.IsInheritanceDefault) && table.Type.IsInheritanceDefault.ToLowerInvariant() == "true") {
                     typeMapping.IsInheritanceDefault = true;
                 }
                 foreach (DbType derivedType in table.Type.DerivedTypes) {
@@ -863,9 +862,9 @@ namespace SqlMetal {
 
             
             MapAM.TypeMapping typeMapping = new MapAM.TypeMapping();
-            typeMapping.TypeName = thisType.Name;
+            typeMapping.TypeName = string.Format("{0}.{1}", ns.Name, thisType.Name);
             typeMapping.InheritanceCode = thisType.InheritanceCode;
-            if (thisType.IsInheritanceDefault.ToLowerInvariant() == "true") {
+            if (!string.IsNullOrEmpty(thisType.IsInheritanceDefault) && thisType.IsInheritanceDefault.ToLowerInvariant() == "true") {
                 typeMapping.IsInheritanceDefault = true;
             }
 
@@ -881,7 +880,7 @@ namespace SqlMetal {
                     if (!string.IsNullOrEmpty(thisType.IsInheritanceDefault) && thisType.IsInheritanceDefault.ToLowerInvariant() == "true") {
                         accessAttr.Arguments.Add(
                             new CodeAttributeArgument(
-                                "UseAsDefault", new CodePrimitiveExpression((object)thisType.IsInheritanceDefault))
+                                "UseAsDefault", new CodePrimitiveExpression(true))
                         );
                     }
                     // InheritanceMapping attributes always go on the root table type. The
@@ -1571,8 +1570,8 @@ namespace SqlMetal {
             assocMapping.StorageMemberName = member.Name;
             assocMapping.ThisKey = GetKeyString(table, rel.Columns);
             // OtherKey uses the reverse association's columns, resolved against the target table's
-            // columns.
-            assocMapping.OtherKey = GetKeyString(target, reverseRel.Columns);
+            // columns, and stays unset without a reverse association.
+            assocMapping.OtherKey = reverseRel != null ? GetKeyString(target, reverseRel.Columns) : null;
             assocMapping.OtherTableName = targetTypeName;
             // Both one-to-one kinds are unique. OneToOneParent and ManyToOneParent are the parent
             // side.
@@ -1613,7 +1612,7 @@ namespace SqlMetal {
             attach.Attributes = MemberAttributes.Private;
             attach.ReturnType = new CodeTypeReference(typeof(void));
             DbTable target = FindDbTable(rel.Target);
-            string targetTypeName = target.Class != null ? target.Class : target.Name;
+            string targetTypeName = target.Type != null ? target.Type.Name : (target.Class != null ? target.Class : target.Name);
             CodeParameterDeclarationExpression param = new CodeParameterDeclarationExpression(new CodeTypeReference(targetTypeName), "entity");
             attach.Parameters.Add(param);
             CodeVariableReferenceExpression entity = new CodeVariableReferenceExpression(param.Name);
@@ -1681,7 +1680,7 @@ namespace SqlMetal {
             detach.Attributes = MemberAttributes.Private;
             detach.ReturnType = new CodeTypeReference(typeof(void));
             DbTable target = FindDbTable(rel.Target);
-            string targetTypeName = target.Class != null ? target.Class : target.Name;
+            string targetTypeName = target.Type != null ? target.Type.Name : (target.Class != null ? target.Class : target.Name);
             CodeParameterDeclarationExpression param = new CodeParameterDeclarationExpression(new CodeTypeReference(targetTypeName), "entity");
             detach.Parameters.Add(param);
             CodeVariableReferenceExpression entity = new CodeVariableReferenceExpression(param.Name);
@@ -1846,8 +1845,8 @@ namespace SqlMetal {
 
         /// <summary>
         /// Joins the key columns' property names with ", ". For example, columns A and B, where B
-        /// has Property "Bee", give "A, Bee". Every key column must exist in the table, or the
-        /// lookup result throws.
+        /// has Property "Bee", give "A, Bee". Every key column must exist in the table, or in its
+        /// Type when it has one, or the lookup result throws.
         /// </summary>
         private string GetKeyString(DbTable table, List<DbKeyColumn> cols) {
             StringBuilder sb = new StringBuilder();
@@ -1855,7 +1854,7 @@ namespace SqlMetal {
                 if (sb.Length > 0) {
                     sb.Append(", ");
                 }
-                DbColumn c = FindDbColumn(table.Columns, col.Name);
+                DbColumn c = FindDbColumn(table.Type != null ? table.Type.Columns : table.Columns, col.Name);
                 string propertyName = c.Property != null ? c.Property : c.Name;
                 sb.Append(propertyName);
             }
@@ -1886,15 +1885,16 @@ namespace SqlMetal {
         }
 
         /// <summary>
-        /// The reverse is the association in the target table with the same Name and the reversed
-        /// kind. It is null when the target or the match is not found.
+        /// The reverse is the association in the target table, or in its Type when it has one, with
+        /// the same Name and the reversed kind. It is null when the target or the match is not
+        /// found.
         /// </summary>
         private DbAssociation FindReverseAssociation(DbAssociation rel) {
             DbTable target = FindDbTable(rel.Target);
             if (target != null) {
                 // find reverse association in target type
                 RelationshipKind revKind = Reverse(rel.Kind);
-                foreach (DbAssociation r in target.Associations) {
+                foreach (DbAssociation r in target.Type != null ? target.Type.Associations : target.Associations) {
                     if (r.Name == rel.Name && r.Kind == revKind) {
                         return r;
                     }

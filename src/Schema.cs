@@ -42,7 +42,7 @@ namespace SqlMetal {
         [XmlAttribute] public string Name;
         [XmlAttribute] public string Hidden;
         [XmlAttribute] public string InheritanceCode;
-        [XmlAttribute] public string IsInheritanceDefault = "false";
+        [XmlAttribute] public string IsInheritanceDefault;
         [XmlElement("Column")] public List<DbColumn> Columns = new List<DbColumn>();
         [XmlElement("Association")] public List<DbAssociation> Associations = new List<DbAssociation>();
         [XmlElement("Type")] public List<DbType> DerivedTypes = new List<DbType>();

@@ -74,11 +74,13 @@ namespace SqlMetal.Tests {
                 "<Table Name=\"Regions\" Class=\"Region\"><Column Name=\"Id\" Type=\"System.Int32\" /></Table>" +
                 "<View Name=\"Big\"><Column Name=\"Id\" Type=\"System.Int32\" /></View>" +
                 "<StoredProcedure Name=\"Purge\" MethodName=\"Purge\" />" +
-                "</Schema></Database>");
+                "</Schema><Schema Name=\"hr\" /></Database>");
 
             Assert.Contains("public partial class Sales : Schema {", code);
             Assert.Contains("public Sales(DataContext context) :", code);
             Assert.Contains("public Sales Sales;", code);
+            // With neither Class nor Property the schema's name names both.
+            Assert.Contains("public hr hr;", code);
             Assert.Contains("[Table(Name=\"[sales].[Regions]\")]", code);
             Assert.Contains("[Table(Name=\"[sales].[Big]\")]", code);
             Assert.Contains("[StoredProcedure(Name=\"[sales].[Purge]\")]", code);
@@ -115,6 +117,19 @@ namespace SqlMetal.Tests {
             Assert.Contains("public IList<Order> Orders {", code);
             Assert.DoesNotContain("attach_", code);
             Assert.DoesNotContain("Assign", code);
+
+            // The target keeps its columns and associations on a Type; Referrer has no reverse.
+            code = Cli.Generate(Cli.Dbo(
+                "<Table Name=\"Customers\" Class=\"Customer\"><Column Name=\"CustomerID\" Type=\"System.Int32\" />" +
+                "<Association Name=\"FK\" Property=\"Orders\" Kind=\"ManyToOneChild\" Target=\"Orders\"><Column Name=\"CustomerID\" /></Association></Table>" +
+                "<Table Name=\"Orders\"><Type Name=\"Order\"><Column Name=\"CustID\" Type=\"System.Int32\" />" +
+                "<Association Name=\"FK\" Property=\"Customer\" Kind=\"ManyToOneParent\" Target=\"Customers\"><Column Name=\"CustID\" /></Association>" +
+                "<Association Name=\"Ref\" Property=\"Referrer\" Kind=\"ManyToOneParent\" Target=\"Customers\"><Column Name=\"CustID\" /></Association>" +
+                "</Type></Table>"), "/delayfetch");
+            Assert.Contains("[Association(Name=\"FK\", Storage=\"_Orders\", OtherKey=\"CustID\")]", code);
+            Assert.Contains("private void attach_Orders(Order entity) {", code);
+            Assert.Contains("[Association(Name=\"FK\", Storage=\"_Customer\", ThisKey=\"CustID\", IsParent=true)]", code);
+            Assert.Contains("this._Referrer.Entity = value;", code);
         }
 
         internal const string People =
@@ -131,7 +146,7 @@ namespace SqlMetal.Tests {
 
             string root = code.Substring(code.IndexOf("[Table(Name=\"People\")]"));
             root = root.Substring(0, root.IndexOf("public partial class Person"));
-            Assert.Contains("[InheritanceMapping(Code=\"E\", Type=typeof(Employee), UseAsDefault=\"true\")]", root);
+            Assert.Contains("[InheritanceMapping(Code=\"E\", Type=typeof(Employee), UseAsDefault=true)]", root);
             Assert.Contains("[InheritanceMapping(Code=\"M\", Type=typeof(Manager))]", root);
             Assert.DoesNotContain("Contact", root);
             Assert.Contains("[Column(Storage=\"_Kind\", IsDiscriminator=true)]", code);
@@ -235,12 +250,12 @@ namespace SqlMetal.Tests {
             XElement customer = orders.Element("Association");
             Assert.Equal("Customer|CustomerID|CustomerID|true", (string)customer.Attribute("MemberName") + "|" + (string)customer.Attribute("ThisKey") + "|" + (string)customer.Attribute("OtherKey") + "|" + (string)customer.Attribute("IsParent"));
             XElement person = map.Elements("Table").ElementAt(2).Element("RowType");
-            Assert.Equal(new string[] { "Employee", "Contact" }, Values(person.Elements("Type"), "TypeName"));
-            Assert.Equal("Manager", (string)person.Element("Type").Element("Type").Attribute("TypeName"));
+            Assert.Equal(new string[] { "Shop.Employee", "Shop.Contact" }, Values(person.Elements("Type"), "TypeName"));
+            Assert.Equal("Shop.Manager", (string)person.Element("Type").Element("Type").Attribute("TypeName"));
             Assert.Equal("true", (string)person.Element("Type").Attribute("IsInheritanceDefault"));
 
             XElement sproc = map.Element("StoredProcedure");
-            Assert.Equal("List", (string)sproc.Attribute("Name"));
+            Assert.Equal("List|List", Join(sproc, "Name", "MethodName"));
             Assert.Equal("@n|n|Int|InOut", Join(sproc.Element("Parameter"), "Name", "ParameterName", "DbType", "Direction"));
             Assert.Equal("Shop.ListResult", (string)sproc.Element("RowType").Attribute("TypeName"));
             XElement function = map.Element("Function");
