@@ -326,15 +326,11 @@ namespace SqlMetal {
                     exprs.Add(cre);
                 }
 
-                CodeArrayCreateExpression arr =
+                argsArrExpr =
                     new CodeArrayCreateExpression(
                         new CodeTypeReference(typeof(System.Expressions.Expression).Name),
                         exprs.ToArray()
                     );
-
-
-
-                argsArrExpr = arr;
             }
 
             CodeCastExpression castMI =
@@ -372,9 +368,7 @@ namespace SqlMetal {
                         new CodeTypeReferenceExpression(typeof(System.Query.Sequence).Name), "Single"
                         );
 
-                CodeMethodInvokeExpression invokeSingle =
-                    new CodeMethodInvokeExpression(methodRef, invoke);
-                invoke = invokeSingle;
+                invoke = new CodeMethodInvokeExpression(methodRef, invoke);
             } else {
                 // tableType is set here because GenerateFunctions always builds a row type when
                 // IsTableValued is true.
@@ -470,10 +464,9 @@ namespace SqlMetal {
                     // values are copied back from result.GetParameterValue(index) and cast to the
                     // same Nullable-widened type.
                     parDecl.Direction = FieldDirection.Ref;
-                    Type outType = type;
                     CodeExpression getValueExp =
                         new CodeCastExpression(
-                            outType,
+                            type,
                             new CodeMethodInvokeExpression(
                                 new CodeMethodReferenceExpression(result, "GetParameterValue"),
                                 new CodePrimitiveExpression(parameterIndex)
@@ -562,7 +555,7 @@ namespace SqlMetal {
                 );
             List<CodeExpression> invokeArgs = new List<CodeExpression>();
             invokeArgs.Add(castMI);
-            invokeArgs.AddRange(arguments.ToArray());
+            invokeArgs.AddRange(arguments);
             CodeMethodInvokeExpression invoke =
                 new CodeMethodInvokeExpression(
                     dcExp,
@@ -747,7 +740,6 @@ namespace SqlMetal {
             tableMember.Name = tablePropertyName;
             tableMember.Type = new CodeTypeReference("Table", rowTypeRef);
             tableMember.Attributes = MemberAttributes.Public;
-            tableMember.Type = new CodeTypeReference("Table", rowTypeRef);
             schemaDecl.Members.Add(tableMember);
         }
 
@@ -873,7 +865,7 @@ namespace SqlMetal {
                     CodeAttributeDeclaration accessAttr = new CodeAttributeDeclaration("InheritanceMapping");
                     accessAttr.Arguments.Add(
                         new CodeAttributeArgument(
-                            "Code", new CodePrimitiveExpression((object)thisType.InheritanceCode)));
+                            "Code", new CodePrimitiveExpression(thisType.InheritanceCode)));
                     accessAttr.Arguments.Add(
                         new CodeAttributeArgument(
                             "Type", new CodeTypeOfExpression(thisType.Name)));
@@ -945,10 +937,8 @@ namespace SqlMetal {
             // protected virtual void OnPropertyChanging(string PropertyName) {
             CodeMemberMethod m = new CodeMemberMethod();
             string PropertyName = "PropertyName";
-
-            Type stringType = typeof(string);
             CodeParameterDeclarationExpression Prop =
-                new CodeParameterDeclarationExpression(stringType, PropertyName);
+                new CodeParameterDeclarationExpression(typeof(string), PropertyName);
             m.Parameters.Add(Prop);
             m.Name = methodName;
             m.Attributes = MemberAttributes.Family;
@@ -1225,7 +1215,7 @@ namespace SqlMetal {
                 colProp.CustomAttributes.Add(dataObjectField);
 
                 // [Precision(...)]
-                if (SqlMetal.Generator.IsNumeric(type)) {
+                if (IsNumeric(type)) {
                     dataObjectField = new CodeAttributeDeclaration("Precision");
                     short precision = -1;
                     validLength = Int16.TryParse(dbcol.Precision, out precision);
@@ -1822,7 +1812,6 @@ namespace SqlMetal {
                 );
             }
 
-            target = FindDbTable(rel.Target);
             DbAssociation reverse = FindReverseAssociation(rel);
             assocMapping.MemberName = memberProp.Name;
             assocMapping.DbName = rel.Name;
