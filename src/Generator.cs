@@ -73,7 +73,7 @@ namespace SqlMetal {
             // make this data context a subclass of the standard DataContext class
             dbDecl.BaseTypes.Add(new CodeTypeReference("DataContext"));
 
-            // write two convenience constructors
+            // write the convenience constructors
 
             CodeConstructor dbCtor;
             // The connection-only constructors are emitted only in attribute mode. The
@@ -407,10 +407,10 @@ namespace SqlMetal {
 
         private List<CodeTypeDeclaration> GenerateStoredProcedureResultTypes(CodeTypeDeclaration schemaDecl, DbSchema schema, DbStoredProcedure sproc, List<MapAM.TypeMapping> resultTypeMappings) {
             List<CodeTypeDeclaration> resultShapes = new List<CodeTypeDeclaration>();
-            // i holds the shape count. Each shape becomes a row type, and its mapping is added in
-            // the same order, so index j matches in both lists.
-            for (int i = sproc.ResultShapes.Count, j = 0; j < i; j++) {
-                DbRowset shape = sproc.ResultShapes[j];
+            // Each shape becomes a row type, and its mapping is added in the same order, so index i
+            // matches in both lists.
+            for (int i = 0, n = sproc.ResultShapes.Count; i < n; i++) {
+                DbRowset shape = sproc.ResultShapes[i];
                 DbTable t = new DbTable();
                 t.Class = shape.Class;
                 t.Columns.AddRange(shape.Columns);
@@ -862,22 +862,22 @@ namespace SqlMetal {
 
             if (!this.options.GenerateExternalMapping) {
                 if (thisType.InheritanceCode != null) {
-                    CodeAttributeDeclaration accessAttr = new CodeAttributeDeclaration("InheritanceMapping");
-                    accessAttr.Arguments.Add(
+                    CodeAttributeDeclaration inheritanceAttr = new CodeAttributeDeclaration("InheritanceMapping");
+                    inheritanceAttr.Arguments.Add(
                         new CodeAttributeArgument(
                             "Code", new CodePrimitiveExpression(thisType.InheritanceCode)));
-                    accessAttr.Arguments.Add(
+                    inheritanceAttr.Arguments.Add(
                         new CodeAttributeArgument(
                             "Type", new CodeTypeOfExpression(thisType.Name)));
                     if (!string.IsNullOrEmpty(thisType.IsInheritanceDefault) && thisType.IsInheritanceDefault.ToLowerInvariant() == "true") {
-                        accessAttr.Arguments.Add(
+                        inheritanceAttr.Arguments.Add(
                             new CodeAttributeArgument(
                                 "UseAsDefault", new CodePrimitiveExpression(true))
                         );
                     }
                     // InheritanceMapping attributes always go on the root table type. The
                     // recursion below passes the same tableDecl down at every level.
-                    tableDecl.CustomAttributes.Add(accessAttr);
+                    tableDecl.CustomAttributes.Add(inheritanceAttr);
                 }
             }
 
@@ -936,10 +936,10 @@ namespace SqlMetal {
 
             // protected virtual void OnPropertyChanging(string PropertyName) {
             CodeMemberMethod m = new CodeMemberMethod();
-            string PropertyName = "PropertyName";
-            CodeParameterDeclarationExpression Prop =
-                new CodeParameterDeclarationExpression(typeof(string), PropertyName);
-            m.Parameters.Add(Prop);
+            string parameterName = "PropertyName";
+            CodeParameterDeclarationExpression parDecl =
+                new CodeParameterDeclarationExpression(typeof(string), parameterName);
+            m.Parameters.Add(parDecl);
             m.Name = methodName;
             m.Attributes = MemberAttributes.Family;
             // The handler check always compares by reference, because the type given is neither
@@ -957,7 +957,7 @@ namespace SqlMetal {
                             new CodeThisReferenceExpression(),
                             new CodeObjectCreateExpression(
                                 new CodeTypeReference("PropertyChangedEventArgs"),
-                                new CodeVariableReferenceExpression(PropertyName)
+                                new CodeVariableReferenceExpression(parameterName)
                                 )
                             )
                         )
@@ -1216,11 +1216,11 @@ namespace SqlMetal {
 
                 // [Precision(...)]
                 if (IsNumeric(type)) {
-                    dataObjectField = new CodeAttributeDeclaration("Precision");
+                    CodeAttributeDeclaration precisionAttr = new CodeAttributeDeclaration("Precision");
                     short precision = -1;
-                    validLength = Int16.TryParse(dbcol.Precision, out precision);
-                    if (validLength && precision != -1) {
-                        dataObjectField.Arguments.Add(
+                    bool validPrecision = Int16.TryParse(dbcol.Precision, out precision);
+                    if (validPrecision && precision != -1) {
+                        precisionAttr.Arguments.Add(
                             new CodeAttributeArgument(
                                 "Precision", new CodePrimitiveExpression(precision)
                             )
@@ -1228,16 +1228,16 @@ namespace SqlMetal {
                     }
 
                     short scale = -1;
-                    validLength = Int16.TryParse(dbcol.Scale, out scale);
-                    if (validLength && scale != -1) {
-                        dataObjectField.Arguments.Add(
+                    bool validScale = Int16.TryParse(dbcol.Scale, out scale);
+                    if (validScale && scale != -1) {
+                        precisionAttr.Arguments.Add(
                             new CodeAttributeArgument(
                                 "Scale", new CodePrimitiveExpression(scale)
                             )
                         );
                     }
-                    if (dataObjectField.Arguments.Count > 0) {
-                        colProp.CustomAttributes.Add(dataObjectField);
+                    if (precisionAttr.Arguments.Count > 0) {
+                        colProp.CustomAttributes.Add(precisionAttr);
                     }
                 }
             }
@@ -1927,8 +1927,8 @@ namespace SqlMetal {
         /// <summary>
         /// Returns the first member of any kind with this exact name, or null.
         /// </summary>
-        private CodeTypeMember FindTypeMember(CodeTypeDeclaration del, string name) {
-            foreach (CodeTypeMember mem in del.Members) {
+        private CodeTypeMember FindTypeMember(CodeTypeDeclaration decl, string name) {
+            foreach (CodeTypeMember mem in decl.Members) {
                 if (mem.Name == name) {
                     return mem;
                 }
