@@ -2,7 +2,7 @@ namespace SqlMetal.Tests {
     using Xunit;
 
     /// <summary>
-    /// The rules, branches and error paths that the jobs rest on.
+    /// The rules, branches and error paths that generation rests on.
     /// </summary>
     public class RuleTests {
         [Fact]

@@ -5,9 +5,9 @@ namespace SqlMetal.Tests {
     using Xunit;
 
     /// <summary>
-    /// One test for each job of the program, run through Program.Main.
+    /// One test for each thing the program does, run through Program.Main.
     /// </summary>
-    public class JobTests {
+    public class ProgramTests {
         internal const string CustomersAndOrders =
             "<Table Name=\"Customers\" Class=\"Customer\">" +
             "<Column Name=\"CustomerID\" Type=\"System.Int32\" DbType=\"Int NOT NULL\" IsIdentity=\"true\" />" +
