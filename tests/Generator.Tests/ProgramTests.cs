@@ -246,9 +246,9 @@ namespace SqlMetal.Tests {
             XElement orders = map.Elements("Table").ElementAt(1).Element("RowType");
             Assert.Equal("Shop.Order", (string)orders.Attribute("TypeName"));
             XElement custId = orders.Elements("Column").ElementAt(1);
-            Assert.Equal("CustomerID|_CustomerID|CustID", (string)custId.Attribute("MemberName") + "|" + (string)custId.Attribute("StorageMemberName") + "|" + (string)custId.Attribute("DbName"));
+            Assert.Equal("CustomerID|_CustomerID|CustID", Join(custId, "MemberName", "StorageMemberName", "DbName"));
             XElement customer = orders.Element("Association");
-            Assert.Equal("Customer|CustomerID|CustomerID|true", (string)customer.Attribute("MemberName") + "|" + (string)customer.Attribute("ThisKey") + "|" + (string)customer.Attribute("OtherKey") + "|" + (string)customer.Attribute("IsParent"));
+            Assert.Equal("Customer|CustomerID|CustomerID|true", Join(customer, "MemberName", "ThisKey", "OtherKey", "IsParent"));
             XElement person = map.Elements("Table").ElementAt(2).Element("RowType");
             Assert.Equal(new string[] { "Shop.Employee", "Shop.Contact" }, Values(person.Elements("Type"), "TypeName"));
             Assert.Equal("Shop.Manager", (string)person.Element("Type").Element("Type").Attribute("TypeName"));
